@@ -23,7 +23,7 @@ namespace SelraBex
     /// <summary>
     /// Interaction logic for UsersDialog.xaml
     /// </summary>
-    public partial class UsersDialog : MetroWindow
+    public partial class UsersDialog : MetroWindow, INotifyPropertyChanged
     {
         private int _id;
         private DataFilterDto _filterDto;

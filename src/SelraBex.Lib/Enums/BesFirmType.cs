@@ -1,0 +1,8 @@
+namespace SelraBex.Lib.Enums
+{
+    public enum BesFirmType
+    {
+        Avivasa,
+        KocAllianz
+    }
+}

@@ -1,0 +1,9 @@
+namespace SelraBex.Lib.Enums
+{
+    public enum ConnectionStatus
+    {
+        Connected,
+        NoConnection,
+        ProxyExists
+    }
+}
