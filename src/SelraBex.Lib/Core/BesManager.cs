@@ -21,6 +21,7 @@ namespace SelraBex.Lib.Core
     {
         private const string BesDataColumns = "id, file_name, firm_tax_no, year_of_per, month_of_per, data_type, operation_date, ans_date, create_date_time, json";
         private const string RecordNotFound = "Kayıt bulunamadı. Kayıt silinmiş olabilir.";
+        private const string ParticipantNotFound = "Katılımcı tablosunda kayıt bulunamadı.";
 
         private static NpgsqlConnection Open()
         {
@@ -65,21 +66,25 @@ namespace SelraBex.Lib.Core
             }
         }
 
+        private static List<T> ReadAll<T>(NpgsqlCommand command, string sql, Func<NpgsqlDataReader, T> map)
+        {
+            using var connection = Open();
+            command.Connection = connection;
+            command.CommandText = sql;
+            using var reader = command.ExecuteReader();
+            var list = new List<T>();
+            while (reader.Read())
+                list.Add(map(reader));
+            return list;
+        }
+
         public static List<PeriodDto> GetDistinctPeriods()
         {
             using var command = new NpgsqlCommand();
             var sql = new StringBuilder("SELECT DISTINCT year_of_per, month_of_per FROM bes_data WHERE year_of_per IS NOT NULL AND month_of_per IS NOT NULL");
             RestrictToClient(sql, command);
             sql.Append(" ORDER BY year_of_per DESC, month_of_per DESC");
-
-            using var connection = Open();
-            command.Connection = connection;
-            command.CommandText = sql.ToString();
-            using var reader = command.ExecuteReader();
-            var list = new List<PeriodDto>();
-            while (reader.Read())
-                list.Add(new PeriodDto { Year = reader.GetInt32(0), Month = reader.GetInt32(1) });
-            return list;
+            return ReadAll(command, sql.ToString(), reader => new PeriodDto { Year = reader.GetInt32(0), Month = reader.GetInt32(1) });
         }
 
         public static List<CompanyInfoDto> GetAllInPeriod(int year, int month)
@@ -158,15 +163,10 @@ namespace SelraBex.Lib.Core
             RestrictToClient(sql, command);
             sql.Append(" ORDER BY id DESC");
 
-            using var connection = Open();
-            command.Connection = connection;
-            command.CommandText = sql.ToString();
-            using var reader = command.ExecuteReader();
-            var list = new List<CompanyInfoDto>();
-            while (reader.Read())
+            return ReadAll(command, sql.ToString(), reader =>
             {
                 var json = Field<byte[]>(reader, 9);
-                list.Add(new CompanyInfoDto
+                return new CompanyInfoDto
                 {
                     Id = reader.GetInt32(0),
                     FileName = Field<string>(reader, 1),
@@ -178,10 +178,8 @@ namespace SelraBex.Lib.Core
                     AnsDate = Field<DateTime?>(reader, 7),
                     CreateDateTime = Field<DateTime?>(reader, 8),
                     RequestCompanyInfo = json == null ? null : JsonConvert.DeserializeObject<RequestCompanyInfo>(Encoding.UTF8.GetString(json), jsonSettings)
-                });
-            }
-
-            return list;
+                };
+            });
         }
 
         public static CompanyInfoDto GetSingle(int id, JsonSerializerSettings jsonSettings)
@@ -209,8 +207,7 @@ namespace SelraBex.Lib.Core
             var sql = new StringBuilder("SELECT a.id, a.per_code, a.status, a.end_reason, r.description, a.beg_date, a.end_date, a.sync_date " +
                                         "FROM auto_ind_pend a LEFT JOIN bes_end_reason r ON r.id = a.end_reason " +
                                         "WHERE a.firm_code = @firm_code AND a.beg_date < @period_end");
-            using var connection = Open();
-            using var command = new NpgsqlCommand { Connection = connection };
+            using var command = new NpgsqlCommand();
             command.Parameters.AddWithValue("firm_code", firmCode);
             command.Parameters.AddWithValue("period_end", new DateTime(year, month, 1).AddMonths(1));
             if (!string.IsNullOrEmpty(perCode))
@@ -219,33 +216,23 @@ namespace SelraBex.Lib.Core
                 command.Parameters.AddWithValue("per_code", perCode);
             }
 
-            command.CommandText = sql.Append(" ORDER BY a.id").ToString();
-            using var reader = command.ExecuteReader();
-            var list = new List<AutoIndPendDto>();
-            while (reader.Read())
+            return ReadAll(command, sql.Append(" ORDER BY a.id").ToString(), reader => new AutoIndPendDto
             {
-                list.Add(new AutoIndPendDto
-                {
-                    Id = reader.GetInt32(0),
-                    PerCode = Field<string>(reader, 1),
-                    Status = Field<short?>(reader, 2),
-                    EndReason = Field<short?>(reader, 3),
-                    EndReasonDesc = Field<string>(reader, 4),
-                    BegDate = Field<DateTime?>(reader, 5),
-                    EndDate = Field<DateTime?>(reader, 6),
-                    SyncDate = Field<DateTime?>(reader, 7)
-                });
-            }
-
-            return list;
+                Id = reader.GetInt32(0),
+                PerCode = Field<string>(reader, 1),
+                Status = Field<short?>(reader, 2),
+                EndReason = Field<short?>(reader, 3),
+                EndReasonDesc = Field<string>(reader, 4),
+                BegDate = Field<DateTime?>(reader, 5),
+                EndDate = Field<DateTime?>(reader, 6),
+                SyncDate = Field<DateTime?>(reader, 7)
+            });
         }
 
         public static List<AutoIndPendDto> GetAutoIndPendDataFilter(List<AutoIndPendDto> list, string perCode)
         {
             return list.Where(x => x.PerCode == perCode).ToList();
         }
-
-        private const string ParticipantNotFound = "Katılımcı tablosunda kayıt bulunamadı.";
 
         public static BaseResponse UpdateStatus(int id, DateTime endDate, DateTime syncDate, int status, int endReason)
         {
@@ -302,19 +289,14 @@ namespace SelraBex.Lib.Core
         {
             try
             {
-                string requestId;
-                byte[] json;
-                using (var connection = Open())
-                using (var command = new NpgsqlCommand("SELECT request_id, json FROM bes_data WHERE id = @id", connection))
-                {
-                    command.Parameters.AddWithValue("id", id);
-                    using var reader = command.ExecuteReader();
-                    if (!reader.Read())
-                        return new BulkCustomerResponse { ErrorDescription = RecordNotFound };
-                    requestId = Field<string>(reader, 0);
-                    json = Field<byte[]>(reader, 1);
-                }
+                using var command = new NpgsqlCommand();
+                command.Parameters.AddWithValue("id", id);
+                var rows = ReadAll(command, "SELECT request_id, json FROM bes_data WHERE id = @id",
+                    reader => (RequestId: Field<string>(reader, 0), Json: Field<byte[]>(reader, 1)));
+                if (rows.Count == 0)
+                    return new BulkCustomerResponse { ErrorDescription = RecordNotFound };
 
+                var (requestId, json) = rows[0];
                 if (string.IsNullOrEmpty(requestId))
                     return new BulkCustomerResponse { ErrorDescription = "Dosya henüz BES sistemine gönderilmemiş. Önce gönderim yapınız." };
 
