@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Runtime.Loader;
 using SelraBex.Lib.Core;
 using SelraBex.Lib.DataModel;
 using SelraBex.Lib.Enums;
@@ -93,6 +94,21 @@ namespace SelraBex.Lib.Tests
             validator = new BesParamsValidator();
             validator.ValidatePolicyParams();
             Assert.Equal("AV-100200 grup poliçesi için şifre tanımlanmamış.", validator.ErrMessages);
+
+            // A settings file that can't be parsed, read by a fresh copy of the library as a new start would.
+            var settingsFile = System.IO.Path.Combine(AppContext.BaseDirectory, "BesParams.json");
+            System.IO.File.WriteAllText(settingsFile, "{ \"ConnectionString\": ");
+            try
+            {
+                var freshLibrary = new AssemblyLoadContext(null, true).LoadFromAssemblyPath(typeof(BesParams).Assembly.Location);
+                dynamic freshValidator = Activator.CreateInstance(freshLibrary.GetType(typeof(BesParamsValidator).FullName));
+                freshValidator.ValidatePolicyParams();
+                Assert.StartsWith("BesParams.json dosyası okunamadı", (string)freshValidator.ErrMessages);
+            }
+            finally
+            {
+                System.IO.File.Delete(settingsFile);
+            }
         }
 
         [Fact]

@@ -507,7 +507,7 @@ namespace SelraBex
                         return response;
                     }
 
-                    if (String.IsNullOrEmpty(replyQuitDate))
+                    if (String.IsNullOrEmpty(replyQuitDate) && replyPolicyStat == (int) BesPolicyStatus.Aliminda)
                     {
                         response.Success = false;
                         response.ErrorDescription = "Güncelleme işlemi sırasında servis cevabında uygun olmayan çıkış tarihi değeri";
@@ -1036,7 +1036,13 @@ namespace SelraBex
             }).ContinueWith(t =>
             {
                 ExecutePanelCloseCommand();
-                if (String.IsNullOrEmpty(t.Result))
+                if (t.IsFaulted)
+                {
+                    DialogManager.ShowModalMessageExternal(this, "Hata",
+                        $"Güncelleme işlemi sırasında hata oluştu: {t.Exception.GetBaseException().Message}",
+                        MessageDialogStyle.Affirmative, MetroLocalization.DialogLocalizationSettings);
+                }
+                else if (String.IsNullOrEmpty(t.Result))
                 {
                     DialogManager.ShowModalMessageExternal(this, "Bilgi",
                         "Güncelleme işlemi seçilen tüm personel için başarı ile tamamlandı.",

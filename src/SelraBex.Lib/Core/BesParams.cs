@@ -11,7 +11,7 @@ using SelraBex.Lib.Enums;
 namespace SelraBex.Lib.Core
 {
     /// <summary>
-    /// The settings, read on first use from BesParams.json beside the program; a missing file leaves them empty.
+    /// The settings, read on first use from BesParams.json beside the program; a missing or unreadable file leaves them empty.
     /// </summary>
     public static class BesParams
     {
@@ -21,11 +21,23 @@ namespace SelraBex.Lib.Core
             if (!File.Exists(path))
                 return;
 
-            var json = JObject.Parse(File.ReadAllText(path));
-            ConnectionString = (string)json["ConnectionString"] ?? string.Empty;
-            Vkn = (string)json["Vkn"] ?? string.Empty;
-            PolicyParams = json["PolicyParams"]?.ToObject<List<PolicyParam>>() ?? new List<PolicyParam>();
+            try
+            {
+                var json = JObject.Parse(File.ReadAllText(path));
+                ConnectionString = (string)json["ConnectionString"] ?? string.Empty;
+                Vkn = (string)json["Vkn"] ?? string.Empty;
+                PolicyParams = json["PolicyParams"]?.ToObject<List<PolicyParam>>() ?? new List<PolicyParam>();
+            }
+            catch (Exception ex)
+            {
+                ReadError = $"BesParams.json dosyası okunamadı: {ex.Message}";
+            }
         }
+
+        /// <summary>
+        /// Why BesParams.json could not be read or parsed; empty when it was, or when there is none.
+        /// </summary>
+        public static string ReadError { get; private set; } = string.Empty;
 
         public static string ConnectionString { get; set; } = string.Empty;
 

@@ -63,6 +63,9 @@ namespace SelraBex.Lib.Core
 
         public void ValidatePolicyParams()
         {
+            if (BesParams.ReadError.Length > 0)
+                AddError(BesParams.ReadError);
+
             if (BesParams.PolicyParams.Count == 0)
             {
                 AddError("Poliçe tanımı bulunamadı. BesParams.json dosyasına poliçe bilgilerini giriniz.");
