@@ -124,18 +124,18 @@ namespace SelraBex
             Task.Factory.StartNew(() =>
             {
                 ExecuteChangeSubMessageCommand("Veritabanı bağlantısı kontrol ediliyor...");
-                var prms = new BesParamsValidator();
+                var validator = new BesParamsValidator();
                 Thread.Sleep(1000);
                 
-                prms.ValidateDbConnection();
+                validator.ValidateDbConnection();
                 
                 ExecuteChangeSubMessageCommand("İnternet bağlantısı kontrol ediliyor...");
                 Thread.Sleep(1000);
                 
-                prms.ValidateInternetConnection();
+                validator.ValidateInternetConnection();
                 
-                prms.ValidatePolicyParams();
-                return prms.ErrMessages;
+                validator.ValidatePolicyParams();
+                return validator.ErrMessages;
             }).ContinueWith(t =>
             {
                 InitializeDataList();
@@ -158,26 +158,26 @@ namespace SelraBex
         {
             if (!BesParams.CanConnectToDb) return;
             CompanyInfoList.Clear();
-            var list1 = BesManager.GetDistinctPeriods();
-            if (!list1.Any())
+            var periods = BesManager.GetDistinctPeriods();
+            if (!periods.Any())
             {
-                list1.Add(new PeriodDto
+                periods.Add(new PeriodDto
                 {
                     Month = BesParams.CurrentMonth,
                     Year = BesParams.CurrentYear
                 });
             }
-            var filterDto = list1.First();
-            CmbPeriods.ItemsSource = list1;
+            var currentPeriod = periods.First();
+            CmbPeriods.ItemsSource = periods;
             CmbPeriods.DisplayMemberPath = "PerStr";
             CmbPeriods.SelectedValuePath = "PerStr";
-            list1.Insert(0, new PeriodDto { Month = 0, Year = 0 });
+            periods.Insert(0, new PeriodDto { Month = 0, Year = 0 });
             CmbPeriods.SelectedIndex = 1;
 
-            var list2 = BesManager.GetAllInPeriod(filterDto.Year, filterDto.Month);
-            if (list2 is { Count: >= 1 })
+            var periodRecords = BesManager.GetAllInPeriod(currentPeriod.Year, currentPeriod.Month);
+            if (periodRecords is { Count: >= 1 })
             {
-                foreach (var item in list2)
+                foreach (var item in periodRecords)
                 {
                     CompanyInfoList.Add(item);
                 }
@@ -190,10 +190,10 @@ namespace SelraBex
         {
             // ReSharper disable once PossibleNullReferenceException
             var button = (FrameworkElement)sender;
-            if (button.DataContext is not CompanyInfoDto x) return;
+            if (button.DataContext is not CompanyInfoDto companyInfo) return;
 
-            var tmp = BesManager.GetSingle(x.Id, BesParams.DefaultJsonSerializerSettings);
-            if (tmp is null)
+            var storedCompanyInfo = BesManager.GetSingle(companyInfo.Id, BesParams.DefaultJsonSerializerSettings);
+            if (storedCompanyInfo is null)
             {
                 var sb = new StringBuilder();
                 sb.Append("Görüntülenmek istenilen kayıt bulunamadı. Kayıt silinmiş olabilir.").Append(Environment.NewLine)
@@ -203,7 +203,7 @@ namespace SelraBex
             }
 
             // ReSharper disable once ArrangeObjectCreationWhenTypeEvident
-            var usersDialog = new UsersDialog(x.Id, CreateFilter(), tmp) { Owner = this, WindowStartupLocation = WindowStartupLocation.CenterOwner };
+            var usersDialog = new UsersDialog(companyInfo.Id, CreateFilter(), storedCompanyInfo) { Owner = this, WindowStartupLocation = WindowStartupLocation.CenterOwner };
             usersDialog.ShowDialog();
 
             if (usersDialog.CreateDateTimeProperty != null)
@@ -311,8 +311,8 @@ namespace SelraBex
         {
             if (CmbContType.SelectedItem is ComboBoxItem cmbItem && Convert.ToInt32(cmbItem.Tag) != -1)
             {
-                if (Enum.TryParse(cmbItem.Tag.ToString(), out ContType dataType))
-                    dto.ContType = dataType;
+                if (Enum.TryParse(cmbItem.Tag.ToString(), out ContType contType))
+                    dto.ContType = contType;
             }
             else
                 dto.ContType = ContType.None;
@@ -322,8 +322,8 @@ namespace SelraBex
         {
             if (CmbWaiting.SelectedItem is ComboBoxItem cmbItem && Convert.ToInt32(cmbItem.Tag) != -1)
             {
-                if (Enum.TryParse(cmbItem.Tag.ToString(), out FileStatus dataType))
-                    dto.FileStatus = dataType;
+                if (Enum.TryParse(cmbItem.Tag.ToString(), out FileStatus fileStatus))
+                    dto.FileStatus = fileStatus;
             }
             else
                 dto.FileStatus = FileStatus.None;
@@ -333,8 +333,8 @@ namespace SelraBex
         {
             if (CmbPolicyStatus.SelectedItem is ComboBoxItem cmbItem && Convert.ToInt32(cmbItem.Tag) != -1)
             {
-                if (Enum.TryParse(cmbItem.Tag.ToString(), out PolicyStatus dataType))
-                    dto.PolicyStatus = dataType;
+                if (Enum.TryParse(cmbItem.Tag.ToString(), out PolicyStatus policyStatus))
+                    dto.PolicyStatus = policyStatus;
             }
             else
                 dto.PolicyStatus = PolicyStatus.None;
@@ -359,27 +359,27 @@ namespace SelraBex
 
         private void DownloadJsonsMenuItem_OnClick(object sender, RoutedEventArgs e)
         {
-            var seçilenKayıt = MetroDataGrid.SelectedItem as CompanyInfoDto;
-            if (seçilenKayıt is null)
+            var selectedRecord = MetroDataGrid.SelectedItem as CompanyInfoDto;
+            if (selectedRecord is null)
                 return;
 
-            var diyalog = new FolderBrowserDialog
+            var folderDialog = new FolderBrowserDialog
             {
                 ShowEditBox = false,
                 BrowseShares = false
             };
-            bool? result = diyalog.ShowDialog();
+            bool? result = folderDialog.ShowDialog();
             byte[] rawJsonBytes;
 
             if (result == null || result == false)
                 return;
 
-            BesManager.GetJsonBytes(seçilenKayıt.Id, out rawJsonBytes);
+            BesManager.GetJsonBytes(selectedRecord.Id, out rawJsonBytes);
 
             if(rawJsonBytes != null)
             {
                 var jsonStr = JsonConvert.SerializeObject(JsonConvert.DeserializeObject(Encoding.UTF8.GetString(rawJsonBytes)), Formatting.Indented);
-                File.WriteAllText(Path.Combine(diyalog.SelectedPath, $"{seçilenKayıt.FileName}.json"), jsonStr, Encoding.UTF8);
+                File.WriteAllText(Path.Combine(folderDialog.SelectedPath, $"{selectedRecord.FileName}.json"), jsonStr, Encoding.UTF8);
             }
         }
 
@@ -400,9 +400,9 @@ namespace SelraBex
         {
             // ReSharper disable once PossibleNullReferenceException
             var button = (FrameworkElement)sender;
-            if (button.DataContext is not CompanyInfoDto x) return;
+            if (button.DataContext is not CompanyInfoDto companyInfo) return;
 
-            if (!CheckCanSend(x))
+            if (!CheckCanSend(companyInfo))
                 return;
 
             PnlLoading.btnClose.Visibility = Visibility.Hidden;
@@ -417,14 +417,14 @@ namespace SelraBex
 
                 ExecuteChangeSubMessageCommand("Gönderim verileri alınıyor...");
                 Thread.Sleep(1000);
-                BesManager.GetJsonBytes(x.Id, out bytes);
+                BesManager.GetJsonBytes(companyInfo.Id, out bytes);
 
                 if (bytes is null)
                     return "Gönderim verileri bulunamadı. Göndermek istediğiniz kaydın silinmediğinden emin olunuz.";
 
                 ExecuteChangeSubMessageCommand("BES oturumu açılıyor...");
                 Thread.Sleep(1000);
-                var besApi = BesManager.GetApi(x.RequestCompanyInfo.GroupPolicyNumber, x.FirmTaxNo);
+                var besApi = BesManager.GetApi(companyInfo.RequestCompanyInfo.GroupPolicyNumber, companyInfo.FirmTaxNo);
                 var loginResult = BesManager.Login(besApi);
 
                 if (!loginResult.Success)
@@ -432,7 +432,7 @@ namespace SelraBex
 
                 ExecuteChangeSubMessageCommand("Gönderim yapılıyor...");
                 Thread.Sleep(1000);
-                var rslt = BesManager.RequestBulkCustomerInfo(x.Id, bytes, besApi);
+                var rslt = BesManager.RequestBulkCustomerInfo(companyInfo.Id, bytes, besApi);
 
                 if (rslt.Success)
                     return string.Empty;
@@ -513,9 +513,9 @@ namespace SelraBex
         {
             // ReSharper disable once PossibleNullReferenceException
             var button = (FrameworkElement)sender;
-            if (button.DataContext is not CompanyInfoDto x) return;
+            if (button.DataContext is not CompanyInfoDto companyInfo) return;
 
-            if (!CheckCanQuery(x))
+            if (!CheckCanQuery(companyInfo))
                 return;
 
             PnlLoading.btnClose.Visibility = Visibility.Hidden;
@@ -528,7 +528,7 @@ namespace SelraBex
             {
                 ExecuteChangeSubMessageCommand("BES oturumu açılıyor...");
                 Thread.Sleep(1000);
-                var besApi = BesManager.GetApi(x.RequestCompanyInfo.GroupPolicyNumber, x.FirmTaxNo);
+                var besApi = BesManager.GetApi(companyInfo.RequestCompanyInfo.GroupPolicyNumber, companyInfo.FirmTaxNo);
                 var loginResult = BesManager.Login(besApi);
                 if (!loginResult.Success)
                 {
@@ -540,7 +540,7 @@ namespace SelraBex
                 ExecuteChangeSubMessageCommand("Sorgulama yapılıyor...");
                 Thread.Sleep(1000);
 
-                var result = BesManager.RespondBulkCustomerRequest(x.Id, besApi);
+                var result = BesManager.RespondBulkCustomerRequest(companyInfo.Id, besApi);
 
                 if (besApi.FirmType == BesFirmType.KocAllianz)
                 {
@@ -581,10 +581,10 @@ namespace SelraBex
 
             // ReSharper disable once PossibleNullReferenceException
             var button = (FrameworkElement)sender;
-            if (button.DataContext is not CompanyInfoDto x) return;
+            if (button.DataContext is not CompanyInfoDto companyInfo) return;
 
             // Cevap tarihi dolu olanlar silinemezler
-            if (x.AnsDate.ToString() != "")
+            if (companyInfo.AnsDate.ToString() != "")
             {
                 DialogManager.ShowModalMessageExternal(this, 
                     "Uyarı",
@@ -595,9 +595,9 @@ namespace SelraBex
             }
 
             // Gönderimi alınmış, cevap tarihi dolmamış olanlar 2 gün geçmeden silinemezler
-            if(x.OperationDate.ToString() != "")
+            if(companyInfo.OperationDate.ToString() != "")
             {
-                var diff = DateTime.Today.Subtract(Convert.ToDateTime(x.OperationDate));
+                var diff = DateTime.Today.Subtract(Convert.ToDateTime(companyInfo.OperationDate));
 
                 if(diff.TotalDays <= 1)
                 {
@@ -610,10 +610,10 @@ namespace SelraBex
                 }
             }
             
-            var alertMessage = x.OperationDate != null
-                ? $"{x.FileName} dosyası {x.OperationDate.Value:dd.MM.yyyy} tarihinde BES sistemine gönderilmiştir." +
+            var alertMessage = companyInfo.OperationDate != null
+                ? $"{companyInfo.FileName} dosyası {companyInfo.OperationDate.Value:dd.MM.yyyy} tarihinde BES sistemine gönderilmiştir." +
                   $"{Environment.NewLine}Silme işlemine devam etmek istiyor musunuz?"
-                : $"{x.FileName} dosyası silenecektir.{Environment.NewLine}" +
+                : $"{companyInfo.FileName} dosyası silenecektir.{Environment.NewLine}" +
                   $"Devam etmek istiyor musunuz?";
 
             var confirmation = DialogManager.ShowModalMessageExternal(this, 
@@ -633,7 +633,7 @@ namespace SelraBex
 
             Task.Factory.StartNew(() =>
             {
-                return BesManager.Delete(x.Id);
+                return BesManager.Delete(companyInfo.Id);
             }).ContinueWith(t =>
             {
                 ExecutePanelCloseCommand();
