@@ -73,9 +73,9 @@ namespace SelraBex
             if (filterDto.PolicyStatus == (int)BesPolicyStatus.Empty)
                 return;
 
-            if (!(CmbPolicyStatus.Items[(int)filterDto.PolicyStatus] is ComboBoxItem comp))
+            if (!(CmbPolicyStatus.Items[(int)filterDto.PolicyStatus] is ComboBoxItem policyItem))
             return;
-            comp.IsSelected = true;
+            policyItem.IsSelected = true;
         }
 
         public bool PanelLoading
@@ -191,8 +191,8 @@ namespace SelraBex
         public int GetMarkBackDownPolicyDiff(int tablePolicyStat, int tableEndReason, string tableBegDate, string tableEndDate, string replyQuitDate,
             int replyPolicyStat, int replyTablePolicyStat)
         {
-            int percRet = 0;
-            int percRetEndReason = 0;
+            int backDownDifference = 0;
+            int replyEndReason = 0;
             if (tablePolicyStat == 0)
             {
                 // tabloda policy status değeri boş skip olacak
@@ -221,7 +221,7 @@ namespace SelraBex
                         if (DateTime.Compare(FormatDateTime(Convert.ToDateTime(replyQuitDate)),
                                 FormatDateTime(Convert.ToDateTime(tableBegDate))) >= 0)
                         {
-                            percRet = 1;
+                            backDownDifference = 1;
                         }
                     }
                     else if ((replyPolicyStat == (int) BesPolicyStatus.AktifKatilimci
@@ -232,7 +232,7 @@ namespace SelraBex
                     {
                         // servis cevabındaki statu 2 aktigi 1 e ceviriyor veya 1 aktigi 2 ye ceviriyor
                         // ya da servis cevabındaki statü hesaptan aktarıldı ise SKIP
-                        percRet = -5;
+                        backDownDifference = -5;
                     }
                     else if (replyPolicyStat == (int) BesPolicyStatus.GrupAktifKatilimciCocukHesabi ||
                              replyPolicyStat == (int) BesPolicyStatus.GrupKatilimciPlanKaldirim)
@@ -246,7 +246,7 @@ namespace SelraBex
                                 FormatDateTime(Convert.ToDateTime(tableBegDate))) >= 0)
                         {
                             // servis cevabındaki statu 4, 7 ve table begdate dan büyükse SKIP
-                            percRet = -5;
+                            backDownDifference = -5;
                         }
                     }
                 }
@@ -262,7 +262,7 @@ namespace SelraBex
                         replyPolicyStat != (int) BesPolicyStatus.GrupAktifKatilimciCocukHesabi)
                     {
                         // bitiş nedeni otomatik katılımcı ise ve servis cevabındaki status 4 değilse SKIP olacak 
-                        percRet = -5;
+                        backDownDifference = -5;
                     }
                 }
             }
@@ -281,7 +281,7 @@ namespace SelraBex
                         if (replyPolicyStat == (int) BesPolicyStatus.AktifKatilimci ||
                             replyPolicyStat == (int) BesPolicyStatus.Aktif)
                         {
-                            percRet = 1;
+                            backDownDifference = 1;
                         }
                         else if (replyPolicyStat == (int) BesPolicyStatus.Aliminda)
                         {
@@ -293,7 +293,7 @@ namespace SelraBex
                             if (DateTime.Compare(FormatDateTime(Convert.ToDateTime(replyQuitDate)),
                                     FormatDateTime(Convert.ToDateTime(tableBegDate))) >= 0)
                             {
-                                percRet = 1;
+                                backDownDifference = 1;
                             }
                         }
                         else if (replyPolicyStat == (int) BesPolicyStatus.GrupAktifKatilimciCocukHesabi ||
@@ -307,30 +307,30 @@ namespace SelraBex
                             if (DateTime.Compare(FormatDateTime(Convert.ToDateTime(replyQuitDate)),
                                     FormatDateTime(Convert.ToDateTime(tableBegDate))) >= 0)
                             {
-                                percRet = -5;
+                                backDownDifference = -5;
                             }
                         }
                         else if (replyPolicyStat == (int) BesPolicyStatus.BireyselEmeklilikTazminatinda)
                         {
-                            percRet = -5;
+                            backDownDifference = -5;
                         }
                     }
                     else if (tableEndReason == (int) BesEndReason.OtomatikKatilimci)
                     {
                         if (replyPolicyStat == (int) BesPolicyStatus.Aliminda)
                         {
-                            percRet = -5;
+                            backDownDifference = -5;
                         }
                         else if (replyPolicyStat != (int) BesPolicyStatus.GrupAktifKatilimciCocukHesabi)
                         {
-                            percRet = -5;
+                            backDownDifference = -5;
                         }
                     }
                     else if (tableEndReason == (int) BesEndReason.PlandanAyrilmaIstegi)
                     {
                         if (replyPolicyStat == (int) BesPolicyStatus.Aliminda)
                         {
-                            percRet = -5;
+                            backDownDifference = -5;
                         }
                     }
                     else if (tableEndReason == (int) BesEndReason.GrupKatilimciPlandanKaldirilma)
@@ -345,14 +345,14 @@ namespace SelraBex
                             if (DateTime.Compare(FormatDateTime(Convert.ToDateTime(replyQuitDate)),
                                     FormatDateTime(Convert.ToDateTime(tableBegDate))) >= 0)
                             {
-                                percRet = 1;
+                                backDownDifference = 1;
                             }
                         }
                         else if (replyPolicyStat == (int) BesPolicyStatus.AktifKatilimci ||
                                  replyPolicyStat == (int) BesPolicyStatus.Aktif ||
                                  replyPolicyStat == (int) BesPolicyStatus.BireyselEmeklilikTazminatinda)
                         {
-                            percRet = -5;
+                            backDownDifference = -5;
                         }
                         else if (replyPolicyStat == (int) BesPolicyStatus.GrupAktifKatilimciCocukHesabi)
                         {
@@ -364,7 +364,7 @@ namespace SelraBex
                             if (DateTime.Compare(FormatDateTime(Convert.ToDateTime(replyQuitDate)),
                                     FormatDateTime(Convert.ToDateTime(tableBegDate))) >= 0)
                             {
-                                percRet = -5;
+                                backDownDifference = -5;
                             }
                         }
                     }
@@ -372,7 +372,7 @@ namespace SelraBex
                     {
                         if (replyPolicyStat != (int) BesPolicyStatus.Hesaptanaktarildi)
                         {
-                            percRet = -5;
+                            backDownDifference = -5;
                         }
                     }
                 }
@@ -388,13 +388,13 @@ namespace SelraBex
                         if (DateTime.Compare(FormatDateTime(Convert.ToDateTime(replyQuitDate)),
                                 FormatDateTime(Convert.ToDateTime(tableBegDate))) >= 0)
                         {
-                            percRet = 1;
+                            backDownDifference = 1;
                         }
                     }
                     else if (replyPolicyStat == (int) BesPolicyStatus.AktifKatilimci ||
                              replyPolicyStat == (int) BesPolicyStatus.Aktif)
                     {
-                        percRet = -5;
+                        backDownDifference = -5;
                     }
                     else if (replyPolicyStat == (int) BesPolicyStatus.GrupAktifKatilimciCocukHesabi ||
                              replyPolicyStat == (int) BesPolicyStatus.GrupKatilimciPlanKaldirim)
@@ -407,28 +407,28 @@ namespace SelraBex
                         if (DateTime.Compare(FormatDateTime(Convert.ToDateTime(replyQuitDate)),
                                 FormatDateTime(Convert.ToDateTime(tableBegDate))) >= 0)
                         {
-                            percRet = -5;
+                            backDownDifference = -5;
                         }
                     }
                 }
             }
 
-            if ((percRet == 0) && (replyTablePolicyStat != 0) && (replyTablePolicyStat != tablePolicyStat))
+            if ((backDownDifference == 0) && (replyTablePolicyStat != 0) && (replyTablePolicyStat != tablePolicyStat))
             {
-                percRet = -5;
+                backDownDifference = -5;
             }
 
-            if ((percRet == 0) && (replyTablePolicyStat == (int) BesPolicyStatus.Pasif) &&
+            if ((backDownDifference == 0) && (replyTablePolicyStat == (int) BesPolicyStatus.Pasif) &&
                 replyTablePolicyStat == tablePolicyStat)
             {
-                percRetEndReason = ReplyTableEndReason(replyPolicyStat);
-                if ((percRetEndReason != 0) && tableEndReason != percRetEndReason)
+                replyEndReason = ReplyTableEndReason(replyPolicyStat);
+                if ((replyEndReason != 0) && tableEndReason != replyEndReason)
                 {
-                    percRet = -5;
+                    backDownDifference = -5;
                 }
             }
 
-            return percRet;
+            return backDownDifference;
         }
 
         public int ReplyTableEndReason(int status)
@@ -592,7 +592,7 @@ namespace SelraBex
                 GridColumnVisibility(new int[] { 0, 8, 9, 12, 13 }, false);
             }
 
-            int status = 0;
+            int replyEndReason = 0;
             foreach (var customerInfo in companyInfoDto.RequestCompanyInfo.CustomerInfo)
             {
                 if (companyInfoDto.DataType == (byte) BesDataType.AutomaticEnrollment)
@@ -610,15 +610,15 @@ namespace SelraBex
                         if (filteredAutoIndPendDto.Count > 0)
                         {
                             
-                            var onsite = filteredAutoIndPendDto[0];
+                            var tableRecord = filteredAutoIndPendDto[0];
                 
-                            customerInfo.TablePolicyStatus = (onsite.Status != null) ? Convert.ToInt32(onsite.Status) : 0;
-                            customerInfo.TableEndReason = (onsite.EndReason != null) ? Convert.ToInt32(onsite.EndReason) : 0;
-                            customerInfo.TableEndReasonDesc = onsite.EndReasonDesc;
-                            customerInfo.TableSyncDate = (onsite.SyncDate != null) ? Convert.ToString(onsite.SyncDate) : String.Empty;
-                            customerInfo.TableBegDate = (onsite.BegDate != null) ? Convert.ToString(onsite.BegDate) : String.Empty;
-                            customerInfo.TableEndDate = (onsite.EndDate != null) ? Convert.ToString(onsite.EndDate) : String.Empty;
-                            customerInfo.TableId = onsite.Id;
+                            customerInfo.TablePolicyStatus = (tableRecord.Status != null) ? tableRecord.Status.Value : 0;
+                            customerInfo.TableEndReason = (tableRecord.EndReason != null) ? tableRecord.EndReason.Value : 0;
+                            customerInfo.TableEndReasonDesc = tableRecord.EndReasonDesc;
+                            customerInfo.TableSyncDate = (tableRecord.SyncDate != null) ? Convert.ToString(tableRecord.SyncDate) : String.Empty;
+                            customerInfo.TableBegDate = (tableRecord.BegDate != null) ? Convert.ToString(tableRecord.BegDate) : String.Empty;
+                            customerInfo.TableEndDate = (tableRecord.EndDate != null) ? Convert.ToString(tableRecord.EndDate) : String.Empty;
+                            customerInfo.TableId = tableRecord.Id;
                 
                             customerInfo.MarkBackDownDifference = GetMarkBackDownPolicyDiff(customerInfo.TablePolicyStatus,
                                 customerInfo.TableEndReason, customerInfo.TableBegDate, customerInfo.TableEndDate,
@@ -666,10 +666,10 @@ namespace SelraBex
                                     {
                                         if (customerInfo.ReplyTablePolicyStatus == (int) BesPolicyStatus.Pasif)
                                         {
-                                            status = ReplyTableEndReason(customerInfo.ReplyPolicyStatus);
-                                            if (status != 0)
+                                            replyEndReason = ReplyTableEndReason(customerInfo.ReplyPolicyStatus);
+                                            if (replyEndReason != 0)
                                             {
-                                                if (customerInfo.TableEndReason == status)
+                                                if (customerInfo.TableEndReason == replyEndReason)
                                                 {
                                                     customerInfo.SyncDescription = "Mevcut data günceldir";
                                                 }
@@ -954,7 +954,7 @@ namespace SelraBex
             string failureMessage = String.Empty;
             string successMessage = String.Empty;
             string syncFailureMessage = String.Empty;
-            bool boolUpdateStatus = false;
+            bool anySelected = false;
             if (CustomerList == null)
                 return;
             if (monthOfPeriod <= 0)
@@ -966,12 +966,12 @@ namespace SelraBex
             {
                 if (cus.CanUpdateStatus)
                 {
-                    boolUpdateStatus = true;
+                    anySelected = true;
                     break;
                 }
             }
             
-            if (!boolUpdateStatus) 
+            if (!anySelected) 
                 return;
             PnlUserDialogLoading.btnClose.Visibility = Visibility.Hidden;
             PanelMainMessage = "Lütfen Bekleyiniz...";
