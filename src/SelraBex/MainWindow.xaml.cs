@@ -232,7 +232,7 @@ namespace SelraBex
                 return;
 
             PnlLoading.btnClose.Visibility = Visibility.Hidden;
-            PanelMainMessage = $"Lütfen Bekleyiniz...";
+            PanelMainMessage = "Lütfen Bekleyiniz...";
             PanelSubMessage = "";
             if (ShowPanelCommand.CanExecute(null))
                 ShowPanelCommand.Execute(null);
@@ -264,21 +264,20 @@ namespace SelraBex
             if (dto.HasDetailFilter)
                 jsonSerializerSettings = BesParams.DefaultJsonSerializerSettings;
 
-            var records = BesManager.GetAllBesData(dto, jsonSerializerSettings);
-            return records;
+            return BesManager.GetAllBesData(dto, jsonSerializerSettings);
         }
 
         private DataFilterDto  CreateFilter()
         {
             var filter = new DataFilterDto
             {
-                Vkn = string.IsNullOrEmpty(TxtTaxNumber.Text)? string.Empty: $"{TxtTaxNumber.Text}",
-                FileName = string.IsNullOrEmpty(TxtFileName.Text) ? string.Empty : $"{TxtFileName.Text}",
-                Firm = string.IsNullOrEmpty(TxtFirms.Text) ? string.Empty : $"{TxtFirms.Text}",
-                IdentityNumber = string.IsNullOrEmpty(TxtIdentityNumber.Text) ? string.Empty : $"{TxtIdentityNumber.Text}",
-                NameSurname = string.IsNullOrEmpty(TxtNameSurname.Text) ? string.Empty : $"{TxtNameSurname.Text}",
-                GroupPolicyNo = string.IsNullOrEmpty(TxtGroupPolicyNo.Text) ? string.Empty : $"{TxtGroupPolicyNo.Text}",
-                CollectionFileNumber = string.IsNullOrEmpty(TxtCollFileNumber.Text) ? string.Empty : $"{TxtCollFileNumber.Text}"
+                Vkn = string.IsNullOrEmpty(TxtTaxNumber.Text)? string.Empty: TxtTaxNumber.Text,
+                FileName = string.IsNullOrEmpty(TxtFileName.Text) ? string.Empty : TxtFileName.Text,
+                Firm = string.IsNullOrEmpty(TxtFirms.Text) ? string.Empty : TxtFirms.Text,
+                IdentityNumber = string.IsNullOrEmpty(TxtIdentityNumber.Text) ? string.Empty : TxtIdentityNumber.Text,
+                NameSurname = string.IsNullOrEmpty(TxtNameSurname.Text) ? string.Empty : TxtNameSurname.Text,
+                GroupPolicyNo = string.IsNullOrEmpty(TxtGroupPolicyNo.Text) ? string.Empty : TxtGroupPolicyNo.Text,
+                CollectionFileNumber = string.IsNullOrEmpty(TxtCollFileNumber.Text) ? string.Empty : TxtCollFileNumber.Text
             };
             FillPeriodFilter(filter);
             FillDataTypeFilter(filter);
@@ -406,7 +405,7 @@ namespace SelraBex
                 return;
 
             PnlLoading.btnClose.Visibility = Visibility.Hidden;
-            PanelMainMessage = $"Lütfen Bekleyiniz...";
+            PanelMainMessage = "Lütfen Bekleyiniz...";
             PanelSubMessage = "";
 
             ExecuteShowPanelCommand();
@@ -502,7 +501,7 @@ namespace SelraBex
             var confirmation = DialogManager.ShowModalMessageExternal(this, 
                 "Uyarı",
                 $"{dto.FileName} dosyası için gönderim yapılacaktır.{Environment.NewLine}" +
-                $"Devam etmek istiyor musunuz?",
+                "Devam etmek istiyor musunuz?",
                 MessageDialogStyle.AffirmativeAndNegative, 
                 MetroLocalization.DialogLocalizationSettings);
 
@@ -519,7 +518,7 @@ namespace SelraBex
                 return;
 
             PnlLoading.btnClose.Visibility = Visibility.Hidden;
-            PanelMainMessage = $"Lütfen Bekleyiniz...";
+            PanelMainMessage = "Lütfen Bekleyiniz...";
             PanelSubMessage = "";
 
             ExecuteShowPanelCommand();
@@ -532,9 +531,7 @@ namespace SelraBex
                 var loginResult = BesManager.Login(besApi);
                 if (!loginResult.Success)
                 {
-                    var errMsg =
-                        $"BES oturum açma işlemi gerçekleştirilemedi.{Environment.NewLine}{loginResult.ErrorDescription}";
-                    return errMsg;
+                    return $"BES oturum açma işlemi gerçekleştirilemedi.{Environment.NewLine}{loginResult.ErrorDescription}";
                 }
 
                 ExecuteChangeSubMessageCommand("Sorgulama yapılıyor...");
@@ -546,8 +543,7 @@ namespace SelraBex
                 {
                     if (result.Success)
                     {
-                        var errMsg = $"BES sorgulama sonucu{Environment.NewLine}{result.Validations}";
-                        return errMsg;
+                        return $"BES sorgulama sonucu{Environment.NewLine}{result.Validations}";
                     }
 
                     return $"BES sorgulama sonucu{Environment.NewLine}{result.ErrorDescription}";
@@ -584,7 +580,7 @@ namespace SelraBex
             if (button.DataContext is not CompanyInfoDto companyInfo) return;
 
             // Cevap tarihi dolu olanlar silinemezler
-            if (companyInfo.AnsDate.ToString() != "")
+            if (companyInfo.AnsDate != null)
             {
                 DialogManager.ShowModalMessageExternal(this, 
                     "Uyarı",
@@ -595,9 +591,9 @@ namespace SelraBex
             }
 
             // Gönderimi alınmış, cevap tarihi dolmamış olanlar 2 gün geçmeden silinemezler
-            if(companyInfo.OperationDate.ToString() != "")
+            if(companyInfo.OperationDate != null)
             {
-                var diff = DateTime.Today.Subtract(Convert.ToDateTime(companyInfo.OperationDate));
+                var diff = DateTime.Today.Subtract(companyInfo.OperationDate.Value);
 
                 if(diff.TotalDays <= 1)
                 {
@@ -614,7 +610,7 @@ namespace SelraBex
                 ? $"{companyInfo.FileName} dosyası {companyInfo.OperationDate.Value:dd.MM.yyyy} tarihinde BES sistemine gönderilmiştir." +
                   $"{Environment.NewLine}Silme işlemine devam etmek istiyor musunuz?"
                 : $"{companyInfo.FileName} dosyası silenecektir.{Environment.NewLine}" +
-                  $"Devam etmek istiyor musunuz?";
+                  "Devam etmek istiyor musunuz?";
 
             var confirmation = DialogManager.ShowModalMessageExternal(this, 
                 "Uyarı", 
@@ -626,15 +622,12 @@ namespace SelraBex
                 return;
 
             PnlLoading.btnClose.Visibility = Visibility.Hidden;
-            PanelMainMessage = $"Lütfen Bekleyiniz...";
+            PanelMainMessage = "Lütfen Bekleyiniz...";
             PanelSubMessage = "";
 
             ExecuteShowPanelCommand();
 
-            Task.Factory.StartNew(() =>
-            {
-                return BesManager.Delete(companyInfo.Id);
-            }).ContinueWith(t =>
+            Task.Factory.StartNew(() => BesManager.Delete(companyInfo.Id)).ContinueWith(t =>
             {
                 ExecutePanelCloseCommand();
                 if (t.Result.Success)
