@@ -55,8 +55,8 @@ namespace SelraBex
             InitializeComponent();
             UserBesApi = BesManager.GetApi(companyInfoDto.RequestCompanyInfo.GroupPolicyNumber, companyInfoDto.FirmTaxNo);
 
-            yearOfPeriod = (companyInfoDto.YearOfPer != null)? Convert.ToInt32(companyInfoDto.YearOfPer): 0;
-            monthOfPeriod = (companyInfoDto.MonthOfPer != null)? Convert.ToInt32(companyInfoDto.MonthOfPer): 0;
+            yearOfPeriod = (companyInfoDto.YearOfPer != null)? companyInfoDto.YearOfPer.Value: 0;
+            monthOfPeriod = (companyInfoDto.MonthOfPer != null)? companyInfoDto.MonthOfPer.Value: 0;
             createDT = (companyInfoDto.CreateDateTime != null) ? (FormatDateTime(Convert.ToDateTime(companyInfoDto.CreateDateTime))): Convert.ToDateTime(companyInfoDto.CreateDateTime);
             FillUserList(companyInfoDto);
 
@@ -193,7 +193,7 @@ namespace SelraBex
         {
             int backDownDifference = 0;
             int replyEndReason = 0;
-            if (tablePolicyStat == 0)
+            if (tablePolicyStat == (int) BesPolicyStatus.Empty)
             {
                 // tabloda policy status değeri boş skip olacak
                 return -1;
@@ -422,7 +422,7 @@ namespace SelraBex
                 replyTablePolicyStat == tablePolicyStat)
             {
                 replyEndReason = ReplyTableEndReason(replyPolicyStat);
-                if ((replyEndReason != 0) && tableEndReason != replyEndReason)
+                if ((replyEndReason != (int) BesEndReason.Empty) && tableEndReason != replyEndReason)
                 {
                     backDownDifference = -5;
                 }
@@ -444,7 +444,7 @@ namespace SelraBex
                 case (int) BesPolicyStatus.GrupKatilimciPlanKaldirim:
                     return (int) BesEndReason.GrupKatilimciPlandanKaldirilma;
                 default:
-                return 0;
+                return (int) BesEndReason.Empty;
 
             }
         }
@@ -456,7 +456,7 @@ namespace SelraBex
             {
                 Success = false
             };
-            if (tablePolicyStat == 0)
+            if (tablePolicyStat == (int) BesPolicyStatus.Empty)
             {
                 response.Success = false;
                 response.ErrorDescription = "Güncelleme işlemi sırasında uygun olmayan statü değeri";
@@ -518,7 +518,7 @@ namespace SelraBex
                         if (replyPolicyStat == (int) BesPolicyStatus.AktifKatilimci ||
                             replyPolicyStat == (int) BesPolicyStatus.Aktif)
                         {
-                            response = BesManager.UpdateStatusEndDateNull(Id, syncDate, replyTablePolicyStat, 0);
+                            response = BesManager.UpdateStatusEndDateNull(Id, syncDate, replyTablePolicyStat, (int) BesEndReason.Empty);
                         }
                         else if (replyPolicyStat == (int) BesPolicyStatus.Aliminda &&
                                  DateTime.Compare(FormatDateTime(Convert.ToDateTime(replyQuitDate)),
@@ -625,7 +625,7 @@ namespace SelraBex
                                 customerInfo.ReplyQuitDate, customerInfo.ReplyPolicyStatus, customerInfo.ReplyTablePolicyStatus);
                             if (companyInfoDto.CreateDateTime != null && customerInfo.TableSyncDate == "" || (companyInfoDto.CreateDateTime != null && customerInfo.TableSyncDate != "" &&
                                                                    DateTime.Compare(FormatDateTime(Convert.ToDateTime(customerInfo.TableSyncDate)),
-                                                                       FormatDateTime(Convert.ToDateTime(companyInfoDto.CreateDateTime))) < 0))
+                                                                       FormatDateTime(companyInfoDto.CreateDateTime.Value)) < 0))
                             {
                                 if (customerInfo.MarkBackDownDifference == 1)
                                 {
@@ -667,7 +667,7 @@ namespace SelraBex
                                         if (customerInfo.ReplyTablePolicyStatus == (int) BesPolicyStatus.Pasif)
                                         {
                                             replyEndReason = ReplyTableEndReason(customerInfo.ReplyPolicyStatus);
-                                            if (replyEndReason != 0)
+                                            if (replyEndReason != (int) BesEndReason.Empty)
                                             {
                                                 if (customerInfo.TableEndReason == replyEndReason)
                                                 {
