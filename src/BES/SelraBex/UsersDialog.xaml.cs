@@ -925,7 +925,7 @@ namespace SelraBex
         public void GetCustomerTableData(string firmcode)
         {
             autoIndPendDto = new List<AutoIndPendDto>();
-            if (yearOfPeriod <= 0 && monthOfPeriod <= 0)
+            if (yearOfPeriod <= 0 || monthOfPeriod <= 0)
                 return;
             autoIndPendDto = BesManager.GetAllAutoIndPendData(firmcode, yearOfPeriod, monthOfPeriod, String.Empty);
         }
